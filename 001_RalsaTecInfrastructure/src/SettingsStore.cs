@@ -11,6 +11,11 @@ public sealed class SettingsStore
  /// </summary>
  public SettingsStore(string directory){DirectoryPath=directory;Directory.CreateDirectory(directory);}
  /// <summary>
+ /// No settings.json gives defaults. A file that does not read as settings is moved aside to a
+ /// timestamped sibling named in LoadWarning, and defaults are returned.
+ /// </summary>
+ public AppSettings Load(){if(!File.Exists(FilePath))return new();try{return JsonSerializer.Deserialize<AppSettings>(File.ReadAllText(FilePath),Json)??throw new JsonException("Empty settings");}catch(JsonException){LoadWarning=FilePath+".invalid-"+DateTime.Now.ToString("yyyyMMddHHmmssfff");File.Move(FilePath,LoadWarning);return new();}}
+ /// <summary>
  /// Writes a .tmp sibling and then moves it over settings.json, so an interrupted write leaves the
  /// previous file intact.
  /// </summary>

@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.ComponentModel;
+using System.IO;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Windows.Threading;
@@ -200,7 +201,7 @@ public sealed class MainViewModel : INotifyPropertyChanged, IDisposable
             // This is the factor from the unit to grams, with 1 chỉ = 3.75 g. The 7.5 g threshold
             // is 2 chỉ, 7.5 g or 7500 mg. An unknown unit gives no small-sample line.
             var mg = Unit.Trim().ToLowerInvariant() switch { "g" => (decimal?)1m, "mg" => 0.001m, "kg" => 1000m, "chỉ" => 3.75m, _ => null };
-            return (Result is not null && Input is not null && mg is not null && Input.A < 7.5m / mg.Value ? T("- Mẫu nhỏ dưới 2 chỉ (7.5 g): sai số tỷ trọng có thể lớn.\n", "- Small sample below 7.5 g: density error may be large.\n") : "") + T("- Khuyến nghị cân có bước chia 0.001 g hoặc nhỏ hơn, nhất là mẫu nhỏ; bước chia không phải độ chính xác.\n- Khử bọt khí trên lưới và mẫu trước khi chốt b/c.", "- Use a balance with 0.001 g readability or finer, especially for small samples; readability is not accuracy.\n- Remove bubbles from the mesh and sample before capturing b/c.");
+            return (Result is not null && Input is not null && mg is not null && Input.DryWeight < 7.5m / mg.Value ? T("- Mẫu nhỏ dưới 2 chỉ (7.5 g): sai số tỷ trọng có thể lớn.\n", "- Small sample below 7.5 g: density error may be large.\n") : "") + T("- Khuyến nghị cân có bước chia 0.001 g hoặc nhỏ hơn, nhất là mẫu nhỏ; bước chia không phải độ chính xác.\n- Khử bọt khí trên lưới và mẫu trước khi chốt b/c.", "- Use a balance with 0.001 g readability or finer, especially for small samples; readability is not accuracy.\n- Remove bubbles from the mesh and sample before capturing b/c.");
         }
     }
     public string LiveValue => Live?.Value is { } value ? value.ToString("0.###", Culture) + " " + Live.Unit : "—";
@@ -370,9 +371,9 @@ public sealed class MainViewModel : INotifyPropertyChanged, IDisposable
         NewMeasurement();
         // Unit must be set before A, B and C, because the Unit setter clears all three.
         Unit = record.Input.Unit;
-        A = record.Input.A.ToString(System.Globalization.CultureInfo.InvariantCulture);
-        B = record.Input.B.ToString(System.Globalization.CultureInfo.InvariantCulture);
-        C = record.Input.C.ToString(System.Globalization.CultureInfo.InvariantCulture);
+        A = record.Input.DryWeight.ToString(System.Globalization.CultureInfo.InvariantCulture);
+        B = record.Input.SuspendedWeight.ToString(System.Globalization.CultureInfo.InvariantCulture);
+        C = record.Input.LoadedWeight.ToString(System.Globalization.CultureInfo.InvariantCulture);
         // This marks the temperature as edited, so a weather refresh does not replace the reused
         // value.
         _temperatureEdited = true;

@@ -92,9 +92,9 @@ public static class ReceiptComposer
         var group = new TableRowGroup();
         table.RowGroups.Add(group);
         var unit = " " + m.Input.Unit;
-        Row(Text("Khối lượng vàng cân khô", "Dry gold weight"), S(m.Input.A, 3) + unit);
-        Row(Text("Khối lượng nền (Cốc nước và lưới)", "Baseline weight (water and mesh)"), S(m.Input.B, 3) + unit);
-        Row(Text("Khối lượng vàng cân ướt", "Wet gold weighing reading"), S(m.Input.C, 3) + unit);
+        Row(Text("Khối lượng vàng cân khô", "Dry gold weight"), S(m.Input.DryWeight, 3) + unit);
+        Row(Text("Khối lượng nền (Cốc nước và lưới)", "Baseline weight (water and mesh)"), S(m.Input.SuspendedWeight, 3) + unit);
+        Row(Text("Khối lượng vàng cân ướt", "Wet gold weighing reading"), S(m.Input.LoadedWeight, 3) + unit);
         // The fraction is shown as a percentage with four decimals, for example 0.91666 becomes
         // "91.6660%".
         Row(Text("Hàm lượng Au (ước tính, Au–Ag)", "Au content (estimate, Au–Ag)"), m.Result.GoldFraction is null ? Text("Chưa tính", "Not calculated") : S(m.Result.GoldFraction * 100, 4) + "%", true);
