@@ -26,7 +26,7 @@ public sealed class RegionalWeatherService(HttpClient http, string geocoderUrl, 
   var location=string.Join(", ",new[]{"name","district","city","county","state","country"}.Select(key=>properties.TryGetProperty(key,out var value)&&value.ValueKind==JsonValueKind.String?value.GetString():null).Where(text=>!string.IsNullOrWhiteSpace(text)).Distinct());
   using var forecast=JsonDocument.Parse(await http.GetStringAsync(FormattableString.Invariant($"{weatherUrl.TrimEnd('/')}/weatherapi/locationforecast/2.0/compact?lat={Math.Round(coordinates[1].GetDecimal(),4)}&lon={Math.Round(coordinates[0].GetDecimal(),4)}"),cancellationToken));
   var now=DateTimeOffset.UtcNow;var nearest=forecast.RootElement.GetProperty("properties").GetProperty("timeseries").EnumerateArray().MinBy(entry=>(entry.GetProperty("time").GetDateTimeOffset()-now).Duration());
-  var weather=new RegionalWeather(nearest.GetProperty("data").GetProperty("instant").GetProperty("details").GetProperty("air_temperature").GetDecimal(),location,nearest.GetProperty("time").GetDateTimeOffset(),DateTimeOffset.UtcNow);
+  var weather=new RegionalWeather(nearest.GetProperty("data").GetProperty("instant").GetProperty("details").GetProperty("air_temperature").GetDecimal(),location,nearest.GetProperty("time").GetDateTimeOffset(),now);
   _cached=(address,weather);return weather;
  }
 }
