@@ -178,7 +178,7 @@ public sealed class MainViewModel : INotifyPropertyChanged, IDisposable
     /// A new sample code detaches the form from any saved record.
     /// </summary>
     public string SampleCode { get => _sample; private set { _sample = value; SavedRecord = null; Notify(); Notify(nameof(SaveState)); } }
-    public string Notes { get => _notes; set { _notes = value; SavedRecord = null; Notify(); } }
+    public string Notes { get => _notes; set { _notes = value; SavedRecord = null; Notify(); Notify(nameof(SaveState)); } }
     public string Status { get => _status; set { _status = value; Notify(); } }
     private ReadingEvidence? _evidenceA, _evidenceB, _evidenceC;
     private string Source(ReadingEvidence? item) => item is null ? T("Nhập tay", "Manual") : $"{item.Source} · {item.CapturedAt:HH:mm:ss}";

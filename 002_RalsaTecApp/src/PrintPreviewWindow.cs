@@ -59,9 +59,10 @@ public sealed class PrintPreviewWindow : Window
                 {
                     // Reissuing gives a new Id and receipt number ("AQ-", date, time, then 4
                     // uppercase hex digits) and snapshots the current company.
-                    _record = _record with { Id = Guid.NewGuid().ToString("N"), ReceiptNumber = "AQ-" + DateTimeOffset.Now.ToString("yyyyMMdd-HHmmss") + "-" + Guid.NewGuid().ToString("N")[..4].ToUpperInvariant(), Company = settings.Company.Snapshot() };
-                    // Printing is enabled and reissue disabled only after Save returns.
-                    _repository.Save(_record); print.IsEnabled = true; issue.IsEnabled = false; Refresh(); Title = T("Xem trước phiếu — ", "Receipt preview — ") + _record.ReceiptNumber;
+                    MeasurementRecord reissued = _record with { Id = Guid.NewGuid().ToString("N"), ReceiptNumber = "AQ-" + DateTimeOffset.Now.ToString("yyyyMMdd-HHmmss") + "-" + Guid.NewGuid().ToString("N")[..4].ToUpperInvariant(), Company = settings.Company.Snapshot() };
+                    // The record is replaced, printing enabled and reissue disabled only after Save
+                    // returns, so a failed save leaves the draft unprintable.
+                    _repository.Save(reissued); _record = reissued; print.IsEnabled = true; issue.IsEnabled = false; Refresh(); Title = T("Xem trước phiếu — ", "Receipt preview — ") + _record.ReceiptNumber;
                 }
                 catch (Exception ex) { _message.Text = ex.Message; }
             };
