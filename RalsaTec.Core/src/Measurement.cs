@@ -38,7 +38,7 @@ public sealed record MeasurementResult(decimal Difference, decimal RelativeDensi
 }
 
 /// <summary>
-/// External-mesh ABC method / método ABC de canasta externa:
+/// External-mesh ABC method:
 /// Difference = LoadedWeight - SuspendedWeight; RelativeDensity = DryWeight / Difference;
 /// Density = WaterDensity × RelativeDensity.
 /// </summary>
@@ -69,8 +69,8 @@ public static class DensityCalculator
         if (input.EstimateAuAg)
         {
             // Au/Ag alloy model: gold mass fraction between silver 10.49 and gold 19.32 g/cm³.
-            if (density is < 10.49m or > 19.32m) warning = "AlloyOutOfRange";
-            else fraction = 19.32m * (density - 10.49m) / (density * 8.83m);
+            if (density is < SilverDensity or > GoldDensity) warning = "AlloyOutOfRange";
+            else fraction = GoldDensity * (density - SilverDensity) / (density * 8.83m);
         }
         var karat = fraction.HasValue ? fraction.Value * 24m : (decimal?)null;
         // A dry weight of 10 with fraction 0.6579 at a 95% target gives about 6.925.

@@ -33,7 +33,7 @@ public sealed record MeasurementRecord
     /// A fresh id per record unless the caller supplies one.
     /// </summary>
     public string BaselinePairId { get; init; } = Guid.NewGuid().ToString("N");
-    public string CalculationVersion { get; init; } = "external-mesh-abc-v2";
-    public string ConversionVersion { get; init; } = "equivalent-gold-target-v2";
+    public string CalculationVersion { get; init; } = MeasurementResult.FormulaVersion;
+    public string ConversionVersion { get; init; } = MeasurementResult.ConversionVersion;
     public string AppVersion { get; init; } = typeof(MeasurementRecord).Assembly.GetName().Version?.ToString() ?? "1.0.0.0";
 }

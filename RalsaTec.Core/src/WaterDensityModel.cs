@@ -12,10 +12,9 @@ public static class WaterDensityModel
     public static decimal AtTemperature(decimal temperatureC)
     {
         if (temperatureC is < 20 or > 40) throw new MeasurementException("WaterTemperatureInvalid");
-        var temperature = temperatureC;
-        var numerator = 0.999974950m * (1 - (temperature - 3.983035m) * (temperature - 3.983035m) * (temperature + 301.797m) / (522528.9m * (temperature + 69.34881m)));
+        var airFreeDensity = 0.999974950m * (1 - (temperatureC - 3.983035m) * (temperatureC - 3.983035m) * (temperatureC + 301.797m) / (522528.9m * (temperatureC + 69.34881m)));
         // Correction is in millionths: (-4.612 + 0.106 * 20) / 1e6 = -0.0000025 at 20 C.
-        var airSaturationCorrection = (-4.612m + 0.106m * temperature) / 1000000m;
-        return numerator + airSaturationCorrection;
+        var airSaturationCorrection = (-4.612m + 0.106m * temperatureC) / 1000000m;
+        return airFreeDensity + airSaturationCorrection;
     }
 }
