@@ -200,8 +200,8 @@ public sealed class MainViewModel : INotifyPropertyChanged, IDisposable
         {
             // This is the factor from the unit to grams, with 1 chỉ = 3.75 g. The 7.5 g threshold
             // is 2 chỉ, 7.5 g or 7500 mg. An unknown unit gives no small-sample line.
-            var mg = Unit.Trim().ToLowerInvariant() switch { "g" => (decimal?)1m, "mg" => 0.001m, "kg" => 1000m, "chỉ" => 3.75m, _ => null };
-            return (Result is not null && Input is not null && mg is not null && Input.DryWeight < 7.5m / mg.Value ? T("- Mẫu nhỏ dưới 2 chỉ (7.5 g): sai số tỷ trọng có thể lớn.\n", "- Small sample below 7.5 g: density error may be large.\n") : "") + T("- Khuyến nghị cân có bước chia 0.001 g hoặc nhỏ hơn, nhất là mẫu nhỏ; bước chia không phải độ chính xác.\n- Khử bọt khí trên lưới và mẫu trước khi chốt b/c.", "- Use a balance with 0.001 g readability or finer, especially for small samples; readability is not accuracy.\n- Remove bubbles from the mesh and sample before capturing b/c.");
+            var gramsPerUnit = Unit.Trim().ToLowerInvariant() switch { "g" => (decimal?)1m, "mg" => 0.001m, "kg" => 1000m, "chỉ" => 3.75m, _ => null };
+            return (Result is not null && Input is not null && gramsPerUnit is not null && Input.DryWeight < 7.5m / gramsPerUnit.Value ? T("- Mẫu nhỏ dưới 2 chỉ (7.5 g): sai số tỷ trọng có thể lớn.\n", "- Small sample below 7.5 g: density error may be large.\n") : "") + T("- Khuyến nghị cân có bước chia 0.001 g hoặc nhỏ hơn, nhất là mẫu nhỏ; bước chia không phải độ chính xác.\n- Khử bọt khí trên lưới và mẫu trước khi chốt b/c.", "- Use a balance with 0.001 g readability or finer, especially for small samples; readability is not accuracy.\n- Remove bubbles from the mesh and sample before capturing b/c.");
         }
     }
     public string LiveValue => Live?.Value is { } value ? value.ToString("0.###", Culture) + " " + Live.Unit : "—";
@@ -290,7 +290,7 @@ public sealed class MainViewModel : INotifyPropertyChanged, IDisposable
         var density = temperature is not null ? WaterDensityModel.AtTemperature(temperature.Value) : 1m;
         // When conversion is off, 95 is passed with ConvertWeight false, and the stored input
         // records both.
-        var input = new MeasurementInput(NumberInput.Parse(A, "InvalidA"), NumberInput.Parse(B, "InvalidB"), NumberInput.Parse(C, "InvalidC"), Unit.Trim(), density, EstimateAuAg, ConvertWeight ? NumberInput.Parse(ConversionPercent, "ConversionPercentInvalid") : 95m, ConvertWeight) { WaterTemperatureC = temperature, WaterDensitySource = temperature is not null ? "nist-glp10-2019-air-saturated-v1" : "manual-or-approximate", WaterTemperatureSource = _temperatureSource };
+        var input = new MeasurementInput(NumberInput.Parse(A, "InvalidA"), NumberInput.Parse(B, "InvalidB"), NumberInput.Parse(C, "InvalidC"), Unit.Trim(), density, EstimateAuAg, ConvertWeight ? NumberInput.Parse(ConversionPercent, "ConversionPercentInvalid") : 95m, ConvertWeight) { WaterTemperatureC = temperature, WaterDensitySource = temperature is not null ? WaterDensityModel.Version : "manual-or-approximate", WaterTemperatureSource = _temperatureSource };
         var result = DensityCalculator.Calculate(input);
         // MeasuredAt on the saved record is the calculation time, not the save time.
         Input = input; Result = result; _calculatedAt = DateTimeOffset.Now; SavedRecord = null; Status = result.Warning is null ? T("Đã tính kết quả. Kiểm tra và lưu phiên đo.", "Calculated. Review and save the measurement.") : ErrorText(result.Warning);

@@ -15,15 +15,15 @@ public static class Theme
             // A missing key or non-integer value means light; only 0 means dark.
             dark = key?.GetValue("AppsUseLightTheme") is int v && v == 0;
         }
-        var c = dark
+        var colors = dark
             ? new[] { "#111D1B", "#1A2926", "#EAF2EF", "#A6BAB2", "#33453E", "#273B33", "#DBAD52" }
             : new[] { "#F3F5F4", "#FFFFFF", "#172D2A", "#60716D", "#DCE4E1", "#E8EEEB", "#B3832B" };
-        var r = new[] {
+        var keys = new[] {
             "BackgroundBrush", "SurfaceBrush", "TextBrush", "MutedBrush", "LineBrush", "HoverBrush", "AccentBrush"
         };
         // Colors pair with resource keys by index, so keep both arrays in the same order.
-        for (int i = 0; i < r.Length; i++)
-            System.Windows.Application.Current.Resources[r[i]] =
-                new SolidColorBrush((Color)ColorConverter.ConvertFromString(c[i]));
+        for (int i = 0; i < keys.Length; i++)
+            System.Windows.Application.Current.Resources[keys[i]] =
+                new SolidColorBrush((Color)ColorConverter.ConvertFromString(colors[i]));
     }
 }
