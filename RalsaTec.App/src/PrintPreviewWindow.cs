@@ -47,9 +47,9 @@ public sealed class PrintPreviewWindow : Window
         _customSize = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
         _customWidth = Size(T("Rộng (mm)", "Width (mm)"), settings.CustomPaperWidthMm, "PreviewCustomWidth");
         _customHeight = Size(T("Cao (mm)", "Height (mm)"), settings.CustomPaperHeightMm, "PreviewCustomHeight");
-        Button print = new() { Content = T("Chọn máy in và in…", "Choose printer & print…"), Padding = new Thickness(18, 9, 18, 9), IsEnabled = record.Company.IsComplete, VerticalAlignment = VerticalAlignment.Center };
-        _print = print; AutomationProperties.SetAutomationId(print, "PrintReceipt"); print.Click += (_, _) => Print();
-        actions.Children.Add(_paper); actions.Children.Add(_language); actions.Children.Add(_customSize); actions.Children.Add(print);
+        _print = new Button { Content = T("Chọn máy in và in…", "Choose printer & print…"), Padding = new Thickness(18, 9, 18, 9), IsEnabled = record.Company.IsComplete, VerticalAlignment = VerticalAlignment.Center };
+        AutomationProperties.SetAutomationId(_print, "PrintReceipt"); _print.Click += (_, _) => Print();
+        actions.Children.Add(_paper); actions.Children.Add(_language); actions.Children.Add(_customSize); actions.Children.Add(_print);
         if (!record.Company.IsComplete && settings.Company.IsComplete)
         {
             Button issue = new() { Content = T("Tạo phiếu với công ty hiện tại", "Create receipt with current company") };
@@ -62,7 +62,7 @@ public sealed class PrintPreviewWindow : Window
                     MeasurementRecord reissued = _record with { Id = Guid.NewGuid().ToString("N"), ReceiptNumber = "AQ-" + DateTimeOffset.Now.ToString("yyyyMMdd-HHmmss") + "-" + Guid.NewGuid().ToString("N")[..4].ToUpperInvariant(), Company = settings.Company.Snapshot() };
                     // The record is replaced, printing enabled and reissue disabled only after Save
                     // returns, so a failed save leaves the draft unprintable.
-                    _repository.Save(reissued); _record = reissued; print.IsEnabled = true; issue.IsEnabled = false; Refresh(); Title = T("Xem trước phiếu — ", "Receipt preview — ") + _record.ReceiptNumber;
+                    _repository.Save(reissued); _record = reissued; _print.IsEnabled = true; issue.IsEnabled = false; Refresh(); Title = T("Xem trước phiếu — ", "Receipt preview — ") + _record.ReceiptNumber;
                 }
                 catch (Exception ex) { _message.Text = ex.Message; }
             };
@@ -124,7 +124,7 @@ public sealed class PrintPreviewWindow : Window
                 // A preferred printer matches on its full or short name, ignoring case. If none
                 // matches, the throw ends up logged as FailedOrUnknown.
                 dialog.PrintQueue = server.GetPrintQueues(new[] { EnumeratedPrintQueueTypes.Local, EnumeratedPrintQueueTypes.Connections })
-                    .FirstOrDefault(q => string.Equals(q.FullName, _settings.PreferredPrinter, StringComparison.OrdinalIgnoreCase) || string.Equals(q.Name, _settings.PreferredPrinter, StringComparison.OrdinalIgnoreCase))
+                    .FirstOrDefault(MatchesPreferredPrinter)
                     ?? throw new InvalidOperationException(T("Không tìm thấy máy in ưu tiên. Sửa tên trong Cài đặt.", "Preferred printer was not found. Update its name in Settings."));
             }
             // Some dialogs start without a ticket, so one is created before media size is set.
