@@ -155,10 +155,10 @@ public sealed class ShellWindow:Window
         _page=page;
         for(int i=0;i<_nav.Count;i++)_nav[i].SetResourceReference(Control.BackgroundProperty,i==page?"HoverBrush":"SurfaceBrush");
         // Any index other than 0–3 shows the Guide.
-        var page2=page switch{0=>MeasurementPage(),1=>HistoryPage(),2=>DevicesPage(),3=>SettingsPage(),_=>HelpPage()};
+        var view=page switch{0=>MeasurementPage(),1=>HistoryPage(),2=>DevicesPage(),3=>SettingsPage(),_=>HelpPage()};
         // Horizontal scrolling is off so wrapping text wraps to the window width instead of
         // growing sideways.
-        _host.Content=new ScrollViewer{Content=page2,VerticalScrollBarVisibility=ScrollBarVisibility.Auto,HorizontalScrollBarVisibility=ScrollBarVisibility.Disabled,Padding=new Thickness(0,0,8,0)};
+        _host.Content=new ScrollViewer{Content=view,VerticalScrollBarVisibility=ScrollBarVisibility.Auto,HorizontalScrollBarVisibility=ScrollBarVisibility.Disabled,Padding=new Thickness(0,0,8,0)};
     }
     private UIElement MeasurementPage()
     {
@@ -188,11 +188,11 @@ public sealed class ShellWindow:Window
         AutomationProperties.SetAutomationId(waterTemp,"WaterTemperature");
         optionRow.Children.Add(Stack(Text(T("Nhiệt độ nước (°C)","Water temperature (°C)"),12,true),waterTemp).Also(s=>s.Margin=new Thickness(0,0,12,0)));
         var live=BoundText(nameof(_vm.ConnectionStatus));live.Margin=new Thickness(0);live.VerticalAlignment=VerticalAlignment.Center;AutomationProperties.SetAutomationId(live,"ScaleConnectionStatus");
-        var stableIndicator=new Border{Child=live,Width=180,Height=40,CornerRadius=new CornerRadius(7),BorderThickness=new Thickness(1),Padding=new Thickness(12,9,12,9),Margin=new Thickness(0,0,0,12)};
-        stableIndicator.SetResourceReference(Border.BackgroundProperty,"SurfaceBrush");
-        stableIndicator.SetResourceReference(Border.BorderBrushProperty,"LineBrush");
-        stableIndicator.SetBinding(ToolTipProperty,new Binding(nameof(_vm.ConnectionDetails)));
-        optionRow.Children.Add(Stack(Text(T("Kết nối cân","Scale connection"),12,true),stableIndicator));
+        var connectionIndicator=new Border{Child=live,Width=180,Height=40,CornerRadius=new CornerRadius(7),BorderThickness=new Thickness(1),Padding=new Thickness(12,9,12,9),Margin=new Thickness(0,0,0,12)};
+        connectionIndicator.SetResourceReference(Border.BackgroundProperty,"SurfaceBrush");
+        connectionIndicator.SetResourceReference(Border.BorderBrushProperty,"LineBrush");
+        connectionIndicator.SetBinding(ToolTipProperty,new Binding(nameof(_vm.ConnectionDetails)));
+        optionRow.Children.Add(Stack(Text(T("Kết nối cân","Scale connection"),12,true),connectionIndicator));
         var regional=BoundText(nameof(_vm.RegionalTemperature),13);regional.TextWrapping=TextWrapping.Wrap;
         AutomationProperties.SetAutomationId(regional,"RegionalTemperature");
         var regionalDetails=BoundText(nameof(_vm.RegionalWeatherDetails),11,"MutedBrush");regionalDetails.TextWrapping=TextWrapping.Wrap;
@@ -230,11 +230,11 @@ public sealed class ShellWindow:Window
         // dryWeightInput is always set, because the loop assigns it at i==0 before this button
         // exists.
         page.Children.Add(Row(Button(T("Tính hàm lượng vàng","Calculate gold content"),_vm.CalculateAndSave,true,"Calculate"),saveAndPrint,Button(T("Đo mới","New measurement"),()=>{_vm.NewMeasurement();dryWeightInput!.BringIntoView();dryWeightInput.Focus();dryWeightInput.CaretIndex=0;},id:"NewMeasurement"),Button(T("Ví dụ","Example"),_vm.Example,id:"Example")));
-        var grid2=new UniformGrid{Columns=2,Margin=new Thickness(0,8,0,8),ToolTip=T("Hàm lượng vàng và khối lượng quy đổi là ước tính theo mô hình vàng–bạc (Au–Ag).","Gold content and equivalent weight are estimates based on an Au–Ag alloy model.")};
+        var results=new UniformGrid{Columns=2,Margin=new Thickness(0,8,0,8),ToolTip=T("Hàm lượng vàng và khối lượng quy đổi là ước tính theo mô hình vàng–bạc (Au–Ag).","Gold content and equivalent weight are estimates based on an Au–Ag alloy model.")};
         var goldLabel=Text(T("Hàm lượng vàng","Gold content"),16,true);goldLabel.FontWeight=FontWeights.Bold;
-        grid2.Children.Add(Stack(goldLabel,BoundText(nameof(MainViewModel.Gold),44)));grid2.Children.Add(Stack(BoundText(nameof(MainViewModel.ConversionLabel),16),BoundText(nameof(MainViewModel.EquivalentWeight),44)));
-        AutomationProperties.SetAutomationId(grid2,"MeasurementResults");
-        page.Children.Add(Card(grid2));
+        results.Children.Add(Stack(goldLabel,BoundText(nameof(MainViewModel.Gold),44)));results.Children.Add(Stack(BoundText(nameof(MainViewModel.ConversionLabel),16),BoundText(nameof(MainViewModel.EquivalentWeight),44)));
+        AutomationProperties.SetAutomationId(results,"MeasurementResults");
+        page.Children.Add(Card(results));
         page.Children.Add(optionRow);
         page.Children.Add(hint);
         page.Children.Add(location);
@@ -283,7 +283,7 @@ public sealed class ShellWindow:Window
     /// <summary>
     /// Modal and owned, so it centers on and blocks this window until closed.
     /// </summary>
-    private void Preview(MeasurementRecord record){var preview=new PrintPreviewWindow(record,_vm.Settings,_vm.Repository){Owner=this};preview.ShowDialog();}
+    private void Preview(MeasurementRecord record)=>new PrintPreviewWindow(record,_vm.Settings,_vm.Repository){Owner=this}.ShowDialog();
     private UIElement HistoryPage()
     {
         var page=Stack(Text(T("Lịch sử cân","Measurement history"),28,true),Text(T("Dữ liệu gốc và thông tin công ty được giữ theo từng phiếu.","Original readings and company information are saved with each record."),14,color:"MutedBrush"));
@@ -323,26 +323,26 @@ public sealed class ShellWindow:Window
     {
         var page=Stack(Text(T("Cài đặt","Settings"),28,true),Text(T("Thông tin công ty dùng cho các phiếu mới. Phiếu đã lưu giữ nguyên thông tin gốc.","Company information applies to new records. Saved receipts retain their original details."),14,color:"MutedBrush"));
         var company=Stack(Text(T("Thông tin công ty","Company profile"),20,true));
-        var left=new StackPanel();AddField(left,T("Tên công ty","Company name"),"Settings.Company.Name",id:"CompanyName");
-        var right=new StackPanel();
-        AddField(right,T("Mã số thuế","Tax ID"),"Settings.Company.TaxId",id:"CompanyTax");
-        var third=new StackPanel();
-        AddField(third,T("Địa chỉ","Address"),"Settings.Company.Address",id:"CompanyAddress");third.ToolTip=T("Địa chỉ cũng dùng để lấy thời tiết khu vực. Ghi rõ phường/xã, quận/huyện hoặc thành phố và tỉnh; phân cách bằng dấu phẩy.","This address also determines regional weather. Include ward, district/city and province, separated by commas.");
-        var fourth=new StackPanel();
-        AddField(fourth,T("Điện thoại","Phone"),"Settings.Company.Phone",id:"CompanyPhone");
+        var namePanel=new StackPanel();AddField(namePanel,T("Tên công ty","Company name"),"Settings.Company.Name",id:"CompanyName");
+        var taxPanel=new StackPanel();
+        AddField(taxPanel,T("Mã số thuế","Tax ID"),"Settings.Company.TaxId",id:"CompanyTax");
+        var addressPanel=new StackPanel();
+        AddField(addressPanel,T("Địa chỉ","Address"),"Settings.Company.Address",id:"CompanyAddress");addressPanel.ToolTip=T("Địa chỉ cũng dùng để lấy thời tiết khu vực. Ghi rõ phường/xã, quận/huyện hoặc thành phố và tỉnh; phân cách bằng dấu phẩy.","This address also determines regional weather. Include ward, district/city and province, separated by commas.");
+        var phonePanel=new StackPanel();
+        AddField(phonePanel,T("Điện thoại","Phone"),"Settings.Company.Phone",id:"CompanyPhone");
         // Of the two content columns, the left gets 2* against 1*, i.e. two-thirds of the width,
         // for the company name and address.
-        var grid=TwoColumns(left,right,third,fourth);grid.ColumnDefinitions[0].Width=new GridLength(2,GridUnitType.Star);company.Children.Add(grid);
+        var grid=TwoColumns(namePanel,taxPanel,addressPanel,phonePanel);grid.ColumnDefinitions[0].Width=new GridLength(2,GridUnitType.Star);company.Children.Add(grid);
         // The 2_000_000-byte cap is checked before the file is read. Base64 grows it by 4/3, to
         // about 2,666,668 chars. The logo only lands in settings memory until Save settings.
-        company.Children.Add(Row(Button(T("Chọn logo","Choose logo"),()=>{var d=new OpenFileDialog{Filter="Image (*.png;*.jpg;*.jpeg)|*.png;*.jpg;*.jpeg"};if(d.ShowDialog(this)==true){var fi=new FileInfo(d.FileName);if(fi.Length>2_000_000)throw new InvalidOperationException(T("Logo tối đa 2 MB.","Logo must be at most 2 MB."));_vm.Settings.Company.LogoBase64=Convert.ToBase64String(File.ReadAllBytes(d.FileName));_vm.Status=T("Đã chọn logo. Bấm Lưu cài đặt.","Logo selected. Save settings to keep it.");}}),Button(T("Bỏ logo","Remove logo"),()=>{_vm.Settings.Company.LogoBase64=null;_vm.Status=T("Đã bỏ logo; bấm Lưu.","Logo removed; save settings.");})));
+        company.Children.Add(Row(Button(T("Chọn logo","Choose logo"),()=>{var d=new OpenFileDialog{Filter="Image (*.png;*.jpg;*.jpeg)|*.png;*.jpg;*.jpeg"};if(d.ShowDialog(this)==true){if(new FileInfo(d.FileName).Length>2_000_000)throw new InvalidOperationException(T("Logo tối đa 2 MB.","Logo must be at most 2 MB."));_vm.Settings.Company.LogoBase64=Convert.ToBase64String(File.ReadAllBytes(d.FileName));_vm.Status=T("Đã chọn logo. Bấm Lưu cài đặt.","Logo selected. Save settings to keep it.");}}),Button(T("Bỏ logo","Remove logo"),()=>{_vm.Settings.Company.LogoBase64=null;_vm.Status=T("Đã bỏ logo; bấm Lưu.","Logo removed; save settings.");})));
         page.Children.Add(Card(company));
         var print=Stack(Text(T("In phiếu","Printing"),20,true));
-        var nums=new StackPanel();AddPick(nums,T("Ngôn ngữ phiếu","Receipt language"),"Settings.PrintLanguage",["vi","en"]);
-        var sizes=new StackPanel();
-        var paperPick=AddPick(sizes,T("Khổ giấy ưu tiên","Preferred paper"),"Settings.Paper",ReceiptPaper.Options);
+        var languagePanel=new StackPanel();AddPick(languagePanel,T("Ngôn ngữ phiếu","Receipt language"),"Settings.PrintLanguage",["vi","en"]);
+        var paperPanel=new StackPanel();
+        var paperPick=AddPick(paperPanel,T("Khổ giấy ưu tiên","Preferred paper"),"Settings.Paper",ReceiptPaper.Options);
         AutomationProperties.SetAutomationId(paperPick,"PreferredPaper");
-        print.Children.Add(TwoColumns(nums,sizes));
+        print.Children.Add(TwoColumns(languagePanel,paperPanel));
         var widthPanel=new StackPanel();
         AddField(widthPanel,T("Chiều rộng (mm)","Width (mm)"),"Settings.CustomPaperWidthMm",id:"CustomPaperWidthSettings");
         var heightPanel=new StackPanel();
